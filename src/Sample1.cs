@@ -64,7 +64,7 @@ namespace DotNetSample_VB
 				
 
 				// jpgまたはtifを名前を1行毎に記述したテキストを開く
-				StreamReader sr = new StreamReader("image.txt", Encoding.Default);
+				using StreamReader sr = new StreamReader("image.txt", Encoding.Default);
 
 				while ((path = sr.ReadLine()) != null)
 				{
@@ -77,17 +77,16 @@ namespace DotNetSample_VB
 						catch (IDRException e)
 						{
 							// Page numbers start at 1 and climb until SetBitmap reports an index
-							// past the last page; that error is the only exit from this loop, so
-							// every image ends by hitting it once.
+							// past the last page.
 							if (e.No == (uint)IdrErrorCode.IDR_ERR_BMP_INDEX_OVER)
 							{
 								break;
 							}
 							else
 							{
-								// Any other load error is only printed, and the page is still
-								// deskewed and matched below.
+								// Any other load error is printed and the next image follows.
 								Console.WriteLine("例外が発生しました：Error No = {0:X}", e.No);
+								break;
 							}
 						}
 
@@ -118,11 +117,13 @@ namespace DotNetSample_VB
 						}
 						catch (IDRWarning e)
 						{
-							// Only a no-match warning is reported; other IDRWarning codes are
-							// swallowed and the next page follows.
 							if (e.No == (uint)IdrErrorCode.IDR_COMMON_NOMATCH)
 							{
 								Console.WriteLine("マッチするフォーマットが見つかりませんでした。");
+							}
+							else
+							{
+								Console.WriteLine("例外が発生しました：Error No = {0:X}", e.No);
 							}
 						}
 					}

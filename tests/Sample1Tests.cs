@@ -53,8 +53,8 @@ namespace DotNetSample_VB
 		{
 			string folder = Directory.CreateTempSubdirectory().FullName;
 			Assert.Contains("System例外が発生しました", Run(folder, data + "/001.fmt"));
-			File.WriteAllText(folder + "/image.txt", "missing.tif");
-			Assert.Contains("Error No = 102\n-----missing.tifの1ページ-----\n例外が発生しました：Error No = 103", Run(folder, data + "/001.fmt"));
+			File.WriteAllText(folder + "/image.txt", "missing.tif\nmissing.jpg");
+			Assert.EndsWith("Error No = 102\n例外が発生しました：Error No = 102\n", Run(folder, data + "/001.fmt"));
 		}
 	}
 }
