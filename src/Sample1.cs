@@ -45,14 +45,12 @@ namespace DotNetSample_VB
 				}
 				
 				string path;
-				foreach (string tempLoopVar_path in args)
+				foreach (string fmtPath in args)
 				{
-					path = tempLoopVar_path;
-					Console.WriteLine("フォーマット " + path + " のロード中・・・");
-					IFormatList fmtList = en.FormatList;
+					Console.WriteLine("フォーマット " + fmtPath + " のロード中・・・");
 					try
 					{
-						fmtList.Add(path);
+						en.FormatList.Add(fmtPath);
 					}
 					catch (IDRException e)
 					{
