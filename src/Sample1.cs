@@ -101,7 +101,6 @@ namespace DotNetSample_VB
 							// GetRotateAngle counts quarter turns, so 3 prints 270 degrees.
 							Console.WriteLine("時計回りに" + (rotate * 90) + "度回転");
 							
-							int fieldNo = (int) fmt.NumOfFields;
 							// FormatNo is zero-based; adding 1 matches the load order of the
 							// command-line arguments.
 							Console.WriteLine((fmt.FormatNo + 1) + "番目のフォーマットがマッチ");

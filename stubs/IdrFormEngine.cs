@@ -47,7 +47,6 @@ namespace IdrFormEngine
 
 	public interface IFormat
 	{
-		uint NumOfFields { get; }
 		int FormatNo { get; }
 		IField Begin();
 		IField Next();
@@ -203,7 +202,6 @@ namespace IdrFormEngine
 		internal List<Field> Fields = new List<Field>();
 		int next;
 
-		public uint NumOfFields => (uint)Fields.Count;
 		public int FormatNo { get; set; }
 
 		public IField Begin()
