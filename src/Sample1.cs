@@ -10,10 +10,6 @@ namespace DotNetSample_VB
 	{
 		IEngine en;
 
-		public Sample1()
-		{
-		}
-		
 		[STAThread]
 		public static void Main(string[] args)
 		{
